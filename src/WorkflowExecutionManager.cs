@@ -295,7 +295,7 @@ namespace Zensaro.WorkflowFramework
                         if (m_workflowMethod == WorkflowMethod.DeleteWorkflow)
                         {
                             // publish here, since we didn't tell the delete workflow to store anything before it.
-                            PublishWorkflowCompletion(ExecutionStatus.Deleted, ConstResource.WFDeleted, WFStepType.Unspecified);
+                            PublishWorkflowCompletion(ExecutionStatus.Deleted, ConstResource.WFDeleted, WFStepType.Critical);
                         }
                         else if (status == true)
                         {
@@ -362,8 +362,8 @@ namespace Zensaro.WorkflowFramework
                     jobEventArgs.Status.StatusValue = ExecutionStatus.Aborted;  // fix status value 
                     jobEventArgs.Status.StatusDescription = "The workflow was paused by the user.";   // and the description
                 }
-
-                jobEventArgs.Status.StatusValue = ExecutionStatus.Failed;
+                else
+                    jobEventArgs.Status.StatusValue = ExecutionStatus.Failed;
 
                 // Write job failure status to file
                 UpdateDataAccessJobStatus(jobEventArgs.JobID, jobEventArgs.Status);
@@ -398,9 +398,9 @@ namespace Zensaro.WorkflowFramework
 
                 if (WorkflowStatusChanged != null)
                 {
-                    // When the job ID is not found, index is left equal to the item count, so this
-                    // indexer relies on the lookup having succeeded.
-                    PublishWorkflowCompletion(ExecutionStatus.Failed, jobEventArgs.Status.StatusDescription, m_workflow.JobItemList[index].WorkflowStepType);
+                    // When the job ID is not found, index is left equal to the item count, so the
+                    // step type is Unspecified then.
+                    PublishWorkflowCompletion(ExecutionStatus.Failed, jobEventArgs.Status.StatusDescription, status ? m_workflow.JobItemList[index].WorkflowStepType : WFStepType.Unspecified);
                 }
             }
         }
@@ -463,10 +463,10 @@ namespace Zensaro.WorkflowFramework
             else if (m_workflow.JobItemList[index].WorkflowStepType == WFStepType.Housekeeping)
             {
                 // Housekeeping text is cut after its last period. For example, "Cleanup done. code
-                // 5" gives pos 12 and keeps "Cleanup done.". With no period, pos is -1 and becomes
-                // 0, which keeps an empty string.
+                // 5" gives pos 12 and keeps "Cleanup done.". With no period, pos is -1 and the
+                // text is kept whole.
                 int pos = status.StatusDescription.LastIndexOf(".");
-                if (pos < status.StatusDescription.Length)
+                if (pos >= 0)
                 {
                     m_workflowHousekeepingStatus.StatusDescription = status.StatusDescription.Substring(0, pos += 1);
                 }
