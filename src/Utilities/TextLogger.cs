@@ -22,7 +22,7 @@ namespace Utilities
         #region ILogger Members
         public void Write(string message, Category category, Severity severity)
         {
-            File.AppendAllText(m_logFile, String.Format(UtilitiesResource.LogLine, DateTime.Now, severity, category, message) + Environment.NewLine);
+            File.AppendAllText(m_logFile, String.Format(UtilitiesResource.LogLine, DateTime.Now, severity, category, message.ReplaceLineEndings(" ")) + Environment.NewLine);
         }
         #endregion
     }
