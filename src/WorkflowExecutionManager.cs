@@ -522,6 +522,7 @@ namespace Zensaro.WorkflowFramework
                 else
                 {
                     m_workflowCompletionStatus.StatusValue = statusValue;
+                    m_workflowCompletionStatus.StatusDescription = description;
                 }
             }
             else if (wfStepType == WFStepType.Housekeeping)
