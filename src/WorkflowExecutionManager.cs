@@ -192,7 +192,7 @@ namespace Zensaro.WorkflowFramework
                     IJobExecutionEngine jobExecEngine = m_workflow.JobItemList[index].JobExecutionEngine;
                     // The engine reference is cleared only after the handlers come off. If
                     // unsubscribing throws, the reference stays on the job item.
-                    if (RemoveJobHanders(jobExecEngine) == true)
+                    if (RemoveJobHandlers(jobExecEngine) == true)
                     {
                         m_workflow.JobItemList[index].JobExecutionEngine = null;
                     }
@@ -273,7 +273,7 @@ namespace Zensaro.WorkflowFramework
 
                         // Remove the job attachments
                         IJobExecutionEngine jobExecEngine = m_workflow.JobItemList[index].JobExecutionEngine;
-                        if (RemoveJobHanders(jobExecEngine) == true)
+                        if (RemoveJobHandlers(jobExecEngine) == true)
                         {
                             m_workflow.JobItemList[index].JobExecutionEngine = null;
                         }
@@ -382,7 +382,7 @@ namespace Zensaro.WorkflowFramework
 
                     // Remove the job attachments
                     IJobExecutionEngine jobExecEngine = m_workflow.JobItemList[index].JobExecutionEngine;
-                    if (RemoveJobHanders(jobExecEngine) == true)
+                    if (RemoveJobHandlers(jobExecEngine) == true)
                     {
                         m_workflow.JobItemList[index].JobExecutionEngine = null;
                     }
@@ -600,7 +600,7 @@ namespace Zensaro.WorkflowFramework
 
         /// <summary>
         /// The engine is attached to the job item and all six handlers are subscribed before
-        /// StartJob. This way events raised during the start call are not missed. RemoveJobHanders
+        /// StartJob. This way events raised during the start call are not missed. RemoveJobHandlers
         /// has to remove the same set.
         /// </summary>
         private void StartJob(int index, String jobID)
@@ -660,7 +660,7 @@ namespace Zensaro.WorkflowFramework
         /// delegates compare equal by target and method. Returns false only if the engine throws,
         /// for example when it is null.
         /// </summary>
-        private bool RemoveJobHanders(IJobExecutionEngine jobExecEngine)
+        private bool RemoveJobHandlers(IJobExecutionEngine jobExecEngine)
         {
             try
             {
