@@ -965,8 +965,8 @@ namespace Zensaro.WorkflowFramework
                 else
                     return;
 
-                int obj = 0;
-                status = GetJobIndex(jobID, out obj);
+                int jobIndex = 0;
+                status = GetJobIndex(jobID, out jobIndex);
                 if (status == false)
                 {
                     PublishWorkflowCompletion(m_workflow.Status.StatusValue, ConstResource.WFFailDelete, WFStepType.Critical);
