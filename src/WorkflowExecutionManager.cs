@@ -152,7 +152,7 @@ namespace Zensaro.WorkflowFramework
                 
                 // Change the workflow-start status
                 m_workflowStartStatus.StatusDescription = ExecutionStatus.Running.ToString();
-                m_workflowStartStatus.StatusValue = ExecutionStatus.Running; ;
+                m_workflowStartStatus.StatusValue = ExecutionStatus.Running;
             }
         }
 
@@ -468,7 +468,7 @@ namespace Zensaro.WorkflowFramework
                 int pos = status.StatusDescription.LastIndexOf(".");
                 if (pos >= 0)
                 {
-                    m_workflowHousekeepingStatus.StatusDescription = status.StatusDescription.Substring(0, pos += 1);
+                    m_workflowHousekeepingStatus.StatusDescription = status.StatusDescription.Substring(0, pos + 1);
                 }
                 else
                 {
@@ -638,7 +638,6 @@ namespace Zensaro.WorkflowFramework
         /// </summary>
         private bool GetJobIndex(string jobID, out int index)
         {
-            index = 0;
             for (index = 0; index < m_workflow.JobItemList.Count; index++)
             {
                 if (m_workflow.JobItemList[index].JobID == jobID)
@@ -729,7 +728,6 @@ namespace Zensaro.WorkflowFramework
 
                      WorkflowStatusChanged(this, workflowEventArgs);
                  }
-                string jobID = m_workflow.JobItemList[0].JobID;
                 StartJob(0, m_workflow.JobItemList[0].JobID);
             }
             catch (Exception ex)
