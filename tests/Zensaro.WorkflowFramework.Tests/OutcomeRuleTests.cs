@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Zensaro.WorkflowFramework.Tests
 {
-    public class SlipTests
+    public class OutcomeRuleTests
     {
         [Fact]
         public void FailureWithCanceledTextIsSavedAndReportedAborted()
